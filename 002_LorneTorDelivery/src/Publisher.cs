@@ -68,9 +68,10 @@ public sealed class Publisher(IObjectStore store, ECDsa signingKey)
                 try
                 {
                     await store.PutAsync(key, data, "application/octet-stream", Immutable, cancel);
-                    // This reports compressed bytes uploaded, while the first value counts raw
-                    // bytes read.
-                    progress?.Report((read, total, Interlocked.Add(ref uploaded, data.LongLength)));
+                    // Counted whether or not anyone watches; the report gives compressed bytes
+                    // uploaded, while the first value counts raw bytes read.
+                    var sent = Interlocked.Add(ref uploaded, data.LongLength);
+                    progress?.Report((read, total, sent));
                 }
                 finally { gate.Release(); }
             }, cancel));

@@ -4,26 +4,6 @@ using System.Net;
 using System.Net.Http;
 
 /// <summary>
-/// Object store the publisher works against.
-/// </summary>
-public interface IObjectStore
-{
-	Task<byte[]?> GetAsync(string key, CancellationToken cancel = default);
-
-	/// <summary>
-	/// Every key under a prefix — the dedupe probe: "chunk missing" is the key not
-	/// being there.
-	/// </summary>
-	Task<HashSet<string>> ListAsync(string prefix, CancellationToken cancel = default);
-}
-
-/// <summary>Read access to stored objects.</summary>
-public interface IObjectSource
-{
-	Task<byte[]?> GetAsync(string key, CancellationToken cancel = default);
-}
-
-/// <summary>
 /// Objects kept in a local folder, one file per key.
 /// </summary>
 public sealed class FolderStore : IObjectStore, IObjectSource
