@@ -26,7 +26,7 @@ public sealed class GameInstall
     /// </summary>
     static readonly HttpClient Http = new()
     {
-        BaseAddress = new Uri(CdnUrl),
+        BaseAddress = new Uri(Environment.GetEnvironmentVariable("LORNETOR_CDN") ?? CdnUrl),
         Timeout = TimeSpan.FromSeconds(60),
     };
 
