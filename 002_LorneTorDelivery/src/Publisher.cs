@@ -49,7 +49,7 @@ public sealed class Publisher(IObjectStore store, ECDsa signingKey)
         var have = await store.ListAsync("chunks/", cancel);
         var uploading = new List<Task>();
         var gate = new SemaphoreSlim(ParallelUploads);
-        var chunker = new Chunker(256 * 1024, 1024 * 1024, 4 * 1024 * 1024);
+        var chunker = new Chunker(Chunker.DefaultMin, Chunker.DefaultAverage, Chunker.DefaultMax);
         using var compressor = new Compressor(CompressionLevel);
         var entries = new List<FileEntry>();
         var chunkCount = 0;
@@ -105,7 +105,7 @@ public sealed class Publisher(IObjectStore store, ECDsa signingKey)
         // Every chunk is durable before anything points at it.
         await Task.WhenAll(uploading);
 
-        var manifest = new BuildManifest(1, version, DateTime.UtcNow, entries);
+        var manifest = new BuildManifest(BuildManifest.CurrentFormat, version, DateTime.UtcNow, entries);
         await PutSigned(manifestKey, Layout.Serialize(manifest), cancel);
 
         // Carry the channel's current minimum forward: publishing a build does not force testers
@@ -123,7 +123,7 @@ public sealed class Publisher(IObjectStore store, ECDsa signingKey)
     public async Task<LauncherPointer> PublishLauncherAsync(string exePath, string version, CancellationToken cancel = default)
     {
         var bytes = await File.ReadAllBytesAsync(exePath, cancel);
-        var pointer = await store.GetAsync("launcher/live.json", cancel) is { } raw
+        var pointer = await store.GetAsync(Layout.LauncherKey, cancel) is { } raw
             ? Layout.Deserialize<LauncherPointer>(raw) : null;
 
         // With no pointer yet, the version comparison fails, so the first launcher publish takes
@@ -135,14 +135,14 @@ public sealed class Publisher(IObjectStore store, ECDsa signingKey)
             // The exe is stored before its signed pointer, so the pointer never names an absent
             // file.
             await store.PutAsync(pointer.File, bytes, "application/octet-stream", Immutable, cancel);
-            await PutSigned("launcher/live.json", Layout.Serialize(pointer), cancel);
+            await PutSigned(Layout.LauncherKey, Layout.Serialize(pointer), cancel);
         }
         else if (pointer.Sha256 != Layout.Sha256(bytes))
             // Rebuilding in place would serve different bytes under the version each old copy trusts.
             throw new InvalidOperationException($"Launcher {version} is already published with different bytes: bump <Version>.");
 
         // The fixed URL always serves the latest exe; a short max-age limits how long caches keep an old one.
-        await store.PutAsync("launcher/LorneTorLauncher.exe", bytes, "application/octet-stream", "public, max-age=300", cancel);
+        await store.PutAsync(Layout.LauncherLatestExeKey, bytes, "application/octet-stream", "public, max-age=300", cancel);
         return pointer;
     }
 
