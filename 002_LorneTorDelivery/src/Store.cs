@@ -6,7 +6,7 @@ using System.Net.Http;
 /// <summary>
 /// Objects kept in a local folder, one file per key.
 /// </summary>
-public sealed class FolderStore : IObjectStore, IObjectSource
+public sealed class FolderStore : IObjectStore
 {
 	private string _root;
 

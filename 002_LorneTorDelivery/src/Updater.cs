@@ -16,7 +16,7 @@ public sealed class Updater(IObjectSource source, string publicKeyPem, string in
 {
     public const string StateFolder = ".lornetor";
     /// <summary>
-    /// 16 chunks of at most 4194304 bytes each (the Chunker maximum below) gives the 64 MB figure.
+    /// 16 chunks of at most Chunker.DefaultMax bytes each gives the 64 MB figure.
     /// </summary>
     public const int Lookahead = 16;                // chunks ahead of the writer, ~64 MB in flight
 
@@ -41,7 +41,7 @@ public sealed class Updater(IObjectSource source, string publicKeyPem, string in
             {
                 return Layout.Deserialize<BuildManifest>(File.ReadAllBytes(InstalledPath));
             }
-            catch (Exception e) when (e is System.Text.Json.JsonException or InvalidDataException)
+            catch (Exception e) when (e is JsonException or InvalidDataException)
             {
                 // Only a parse failure counts as no record; I/O errors still propagate.
                 return null;
@@ -64,16 +64,15 @@ public sealed class Updater(IObjectSource source, string publicKeyPem, string in
         // A pointer with no channel name is accepted for any channel.
         if (pointer.Channel != null && pointer.Channel != channel)
             throw new InvalidDataException($"Channel '{channel}' holds the pointer of channel '{pointer.Channel}'.");
-        var current = Installed;
+        var installed = Installed;
         // Equal versions pass, so the same build can be reinstalled or repaired; an unparsable
         // version string throws.
-        if (current != null && Version.Parse(current.Version) > Version.Parse(pointer.Version))
-            throw new InvalidDataException($"Channel '{channel}' offers {pointer.Version}, older than the installed {current.Version}.");
+        if (installed != null && Version.Parse(installed.Version) > Version.Parse(pointer.Version))
+            throw new InvalidDataException($"Channel '{channel}' offers {pointer.Version}, older than the installed {installed.Version}.");
         // Called only for its check, so a bad path fails before anything on disk changes.
         foreach (var manifestFile in manifest.Files)
             FullPath(manifestFile.Path);
 
-        var installed = Installed;
         // With no record, every file counts as needed unless repair proves its bytes or a staged
         // copy exists.
         var known = installed?.Files.ToDictionary(f => f.Path, StringComparer.Ordinal) ?? [];
@@ -133,12 +132,12 @@ public sealed class Updater(IObjectSource source, string publicKeyPem, string in
                 {
                     try
                     {
-                        using var unpack = new ZstdSharp.Decompressor();
+                        using var unpack = new Decompressor();
                         // The chunk size caps the output, so an oversized frame throws rather than
                         // growing.
                         data = unpack.Unwrap(frame, chunk.Size).ToArray();
                     }
-                    catch (ZstdSharp.ZstdException) { }
+                    catch (ZstdException) { }
                 }
                 if (data != null && data.Length == chunk.Size && Layout.Sha256(data) == chunk.Hash)
                 {
@@ -242,7 +241,7 @@ public sealed class Updater(IObjectSource source, string publicKeyPem, string in
         using var stream = File.OpenRead(path);
         // These sizes must match the ones the builds were cut with; otherwise no chunk boundaries
         // agree and everything is downloaded.
-        new Chunker(262144, 1048576, 4194304).Split(stream, chunk =>
+        new Chunker(Chunker.DefaultMin, Chunker.DefaultAverage, Chunker.DefaultMax).Split(stream, chunk =>
         {
             // The first location of a hash wins.
             local.TryAdd(Layout.Sha256(chunk.Span), (path, offset));
