@@ -84,7 +84,7 @@ internal static class Installer
                     if (path.StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(game))
                             + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) File.Delete(path);
                 }
-                Directory.Delete(Path.Combine(game, ".lornetor"), recursive: true);
+                Directory.Delete(Path.Combine(game, Updater.StateFolder), recursive: true);
                 // Deepest folders go first, so parents emptied by that go too; folders still
                 // holding other files stay.
                 DeleteEmptyFolders(game);
